@@ -186,6 +186,7 @@ namespace PelreZo.FileDropApp
                 app.UseHttpsRedirection();
             
             app.UseMiddleware<LoggingMiddleware>();
+            app.UseMiddleware<DisableCacheMiddleware>();
             app.UseAuthentication();
             app.UseAuthorization();
             app.UseAntiforgery();

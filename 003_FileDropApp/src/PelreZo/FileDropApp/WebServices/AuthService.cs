@@ -505,6 +505,7 @@ public class AuthService:ViewService
                )
             {
                 user.PictureBase64 = await DownloadPicture(picture) ?? string.Empty;
+                user.Picture = picture;
                 if(string.IsNullOrWhiteSpace(user.PictureBase64) == false)
                     await svc.Update(user);
             }

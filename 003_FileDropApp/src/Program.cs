@@ -1,0 +1,38 @@
+using PelreZo.ServerShared;
+using PelreZo.Services;
+using PelreZo.Services.FileDropServices;
+
+namespace PelreZo.FileDropApp;
+
+/// <summary>
+/// The start of the FileDrop program: it runs the portal until Ctrl+C
+/// </summary>
+public static class Program
+{
+    public static async Task Main()
+    {
+        var webService = await Start();
+        var stopped = new TaskCompletionSource();
+        Console.CancelKeyPress += (_, args) =>
+        {
+            args.Cancel = true;
+            stopped.TrySetResult();
+        };
+        await stopped.Task;
+        webService.Stop();
+    }
+
+    /// <summary>
+    /// Initialises the settings, hands in the stand-ins and starts the web service
+    /// </summary>
+    public static async Task<IFileDropWebServerService> Start()
+    {
+        Logger.Instance.RegisterWriter(new FileLogger(DirectoryHelper.LoggingDirectory, "PelreZo", true));
+        await ServiceLoader.Load<FileDropSettingsService>().Initialize();
+        ServiceLoader.Register<IEmailService>(new FileEmailService());
+        ProcessingStandIn.Start();
+        IFileDropWebServerService webService = new FileDropWebService();
+        webService.Start();
+        return webService;
+    }
+}
