@@ -50,12 +50,15 @@ public static class StandInServer
         return app;
     }
 
+    // the Emby API's names are PascalCase
+    private static readonly JsonSerializerOptions PascalCase = new();
+
     private static void MapEmby(WebApplication app, EmbyData emby)
     {
         var api = app.MapGroup("").AddEndpointFilter(async (context, next) =>
             context.HttpContext.Request.Headers["X-Emby-Token"] == emby.AccessToken ? await next(context) : Results.Unauthorized());
-        api.MapGet("/System/Info", () => Results.Json(new { Id = emby.ServerId }));
-        api.MapGet("/Users", (string? name) => Results.Json(emby.Users.Where(x => name == null || x.Name == name)));
+        api.MapGet("/System/Info", () => Results.Json(new { Id = emby.ServerId }, PascalCase));
+        api.MapGet("/Users", (string? name) => Results.Json(emby.Users.Where(x => name == null || x.Name == name), PascalCase));
         api.MapGet("/Users/{userId}/Items", (string userId, string? path, string? searchTerm, string? includeItemTypes) =>
         {
             if (emby.Users.Any(x => x.Id == userId) == false)
@@ -65,7 +68,7 @@ public static class StandInServer
                 .Where(x => searchTerm == null || x.Name.Contains(searchTerm, StringComparison.OrdinalIgnoreCase))
                 .Where(x => includeItemTypes == null || includeItemTypes.Split(',').Contains(x.Type))
                 .ToList();
-            return Results.Json(new { Items = items, TotalRecordCount = items.Count });
+            return Results.Json(new { Items = items, TotalRecordCount = items.Count }, PascalCase);
         });
     }
 

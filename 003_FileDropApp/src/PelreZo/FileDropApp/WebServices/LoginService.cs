@@ -19,7 +19,7 @@ public class LoginService : ViewService
         app.MapGet("/login", (IAntiforgery antiforgery, HttpContext context) => Login(antiforgery, context, string.Empty));
         // AuthService sends here with a code, such as user-disabled, shown as a message
         app.MapGet("/login/{code}", (IAntiforgery antiforgery, HttpContext context, [FromRoute] string code)
-            => Login(antiforgery, context, code.Humanize()));
+            => Login(antiforgery, context, code.Humanize(LetterCasing.Sentence)));
     }
 
     private async Task<IResult> Login(IAntiforgery antiforgery, HttpContext context, string message)
