@@ -44,7 +44,7 @@ public class FileDropFlowService : ViewService
             FlowName = flow.Name,
             user.Tokens,
             Cost = flow.FileDropOptions.Tokens,
-            Extensions = string.Join(",", flow.FileDropOptions.Extensions.Select(x => x.StartsWith('.') ? x : "." + x)),
+            Extensions = string.Join(", ", flow.FileDropOptions.Extensions.Select(x => x.StartsWith('.') ? x : "." + x)),
             MaxSize = flow.FileDropOptions.MaxFileSize.Bytes().Humanize(),
             Fields = string.Concat((flow.Fields ?? new()).Select(FieldHtml)),
             Queue = QueueHtml(files),
