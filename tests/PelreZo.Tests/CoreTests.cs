@@ -194,7 +194,7 @@ public class PelreZoSystemMonitorServiceTests
         var output = new MemoryStream();
         var broker = new SseEventBroker();
         broker.Subscribe(output);
-        using (new PelreZoSystemMonitorService(broker, TimeSpan.FromMilliseconds(200)))
+        using (new PelreZoSystemMonitorService(broker, TimeSpan.FromSeconds(1)))
         {
             for (int i = 0; i < 50 && output.Length == 0; i++)
                 await Task.Delay(100);
