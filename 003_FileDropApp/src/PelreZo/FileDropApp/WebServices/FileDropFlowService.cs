@@ -24,8 +24,12 @@ public class FileDropFlowService : ViewService
         this.sseService = sseService;
         app.MapGet("/flow/{flowUid}", Flow);
         app.MapPost("/file/delete/{fileUid}", Delete);
-        ServiceLoader.Load<FileDropFileService>().OnFileAdded += file => _ = PushQueue(file);
-        ServiceLoader.Load<LibraryFileService>().OnUpdated += file => _ = PushProcessed(file);
+        ServiceLoader.Load<FileDropFileService>().OnFileAdded += file => _ = Push(file);
+        ServiceLoader.Load<LibraryFileService>().OnUpdated += file =>
+        {
+            if (file.Status == FileStatus.Processed)
+                _ = Push(file);
+        };
     }
 
     private async Task<IResult> Flow(IAntiforgery antiforgery, HttpContext context, [FromRoute] Guid flowUid)
@@ -111,34 +115,23 @@ public class FileDropFlowService : ViewService
     });
 
     /// <summary>
-    /// Sends the owner of a file its queue for the file's flow
+    /// Sends the owner of a file its queue for the file's flow and, once the file is processed,
+    /// its row in the processed list
     /// </summary>
-    private async Task PushQueue(LibraryFile file)
+    private async Task Push(LibraryFile file)
     {
         try
         {
             if (file.Additional?.FileDropUserUid is not Guid userUid || file.Additional.FileDropFlowUid is not Guid flowUid)
                 return;
             var files = await ServiceLoader.Load<FileDropFileService>().GetFiles(userUid, flowUid);
+            if (file.Status == FileStatus.Processed && files.FirstOrDefault(x => x.Uid == file.Uid) is { } processed)
+                await sseService.AppendCompletedFile(userUid, flowUid, ProcessedHtml(processed));
             await sseService.UpdateQueue(userUid, flowUid, QueueHtml(files));
         }
         catch (Exception ex)
         {
             Logger.ELog("Failed pushing the queue: " + ex.Message);
         }
-    }
-
-    /// <summary>
-    /// Sends the owner of a file that has been processed its row, and the queue without it
-    /// </summary>
-    private async Task PushProcessed(LibraryFile file)
-    {
-        if (file.Status != FileStatus.Processed || file.Additional?.FileDropUserUid is not Guid userUid
-                                                 || file.Additional.FileDropFlowUid is not Guid flowUid)
-            return;
-        var processed = (await ServiceLoader.Load<FileDropFileService>().GetFiles(userUid, flowUid)).FirstOrDefault(x => x.Uid == file.Uid);
-        if (processed != null)
-            await sseService.AppendCompletedFile(userUid, flowUid, ProcessedHtml(processed));
-        await PushQueue(file);
     }
 }

@@ -25,13 +25,14 @@ public class LoginService : ViewService
     private async Task<IResult> Login(IAntiforgery antiforgery, HttpContext context, string message)
     {
         var settings = ServiceLoader.Load<FileDropSettingsService>().Get();
+        // a provider is offered when FileDropWebService registers its handler: all its settings set
+        static bool Configured(params string[] values) => values.All(x => string.IsNullOrWhiteSpace(x) == false);
         var providers = new List<(string Value, string Name)>();
-        if (settings.GoogleClientId.EmptyAsNull() != null && settings.GoogleClientSecret.EmptyAsNull() != null)
+        if (Configured(settings.GoogleClientId, settings.GoogleClientSecret))
             providers.Add(("google", "Google"));
-        if (settings.MicrosoftClientId.EmptyAsNull() != null && settings.MicrosoftClientSecret.EmptyAsNull() != null)
+        if (Configured(settings.MicrosoftClientId, settings.MicrosoftClientSecret))
             providers.Add(("microsoft", "Microsoft"));
-        if (new[] { settings.CustomProviderName, settings.CustomProviderAuthority, settings.CustomProviderClientId, settings.CustomProviderClientSecret }
-            .All(x => string.IsNullOrWhiteSpace(x) == false))
+        if (Configured(settings.CustomProviderName, settings.CustomProviderAuthority, settings.CustomProviderClientId, settings.CustomProviderClientSecret))
             providers.Add(("custom", settings.CustomProviderName));
 
         string captcha = string.IsNullOrWhiteSpace(settings.hCaptchaSiteId)
