@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using PelreZo.ServerShared;
 using PelreZo.Services;
 using PelreZo.Services.FileDropServices;
@@ -5,7 +6,7 @@ using PelreZo.Services.FileDropServices;
 namespace PelreZo.FileDropApp;
 
 /// <summary>
-/// The start of the FileDrop program: it runs the portal until Ctrl+C
+/// The start of the FileDrop program: it runs the portal until Ctrl+C or SIGTERM
 /// </summary>
 public static class Program
 {
@@ -18,6 +19,11 @@ public static class Program
             args.Cancel = true;
             stopped.TrySetResult();
         };
+        using var terminate = PosixSignalRegistration.Create(PosixSignal.SIGTERM, args =>
+        {
+            args.Cancel = true;
+            stopped.TrySetResult();
+        });
         await stopped.Task;
         webService.Stop();
     }

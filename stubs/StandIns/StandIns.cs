@@ -2,7 +2,7 @@
 //  - an Emby server's API as EmbyClient calls it, serving the users and items of a JSON data file;
 //  - an OAuth sign-in provider for FileDrop's custom provider settings: an authorize page where
 //    the user types an e-mail and a name, a token endpoint and a userinfo endpoint.
-// Run: dotnet run --project stubs/StandIns -- --port 9100 --data stubs/StandIns/standins.json
+// Run: dotnet run --project stubs/StandIns -- --port 9100 --data standins.json
 using System.Collections.Concurrent;
 using System.Net;
 using System.Security.Cryptography;

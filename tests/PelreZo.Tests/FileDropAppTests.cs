@@ -107,13 +107,16 @@ public class FileDropAppTests(PortalFixture portal) : IClassFixture<PortalFixtur
     }
 
     [Fact]
-    public async Task Sign_in_through_the_provider_shows_the_user_and_the_flows()
+    public async Task Sign_in_through_the_provider_shows_the_user_and_the_flows_and_a_failed_one_says_so()
     {
         var user = TestEnvironment.AddUser(provider: "StandIn", tokens: 7);
         string index = await NewBrowser().SignIn(user, portal.StandIn.Url);
         Assert.Contains(user.DisplayName, index);
         Assert.Contains("<span class=\"tokens\">7</span>", index);
         Assert.Contains($"<a href=\"/flow/{PortalFixture.FlowUid}\">Convert text</a>", index);
+        // no e-mail from the provider
+        string failed = await NewBrowser().SignIn(new FileDropUser { DisplayName = "Ann" }, portal.StandIn.Url);
+        Assert.Contains("Sign-in failed.", failed);
     }
 
     [Fact]
@@ -213,7 +216,8 @@ public class FileDropAppTests(PortalFixture portal) : IClassFixture<PortalFixtur
 
         string link = Regex.Match(await browser.Get("/"), "href=\"(/custom/css/\\d+)\"").Groups[1].Value;
         Assert.Equal($"/custom/css/{service.Get().DateModified.Ticks}", link);
-        var css = await browser.Send(HttpMethod.Get, link);
+        // the login pages link it too, so it is served without a cookie
+        var css = await NewBrowser().Send(HttpMethod.Get, link);
         Assert.Equal("text/css", css.Content.Headers.ContentType?.MediaType);
         Assert.Equal(settings.CustomCss, await css.Content.ReadAsStringAsync());
     }

@@ -120,9 +120,9 @@ public class Browser(string baseUrl)
         var challenge = await Send(HttpMethod.Post, "/auth/external", Form(("provider", "custom")), follow: false);
         var query = HttpUtility.ParseQueryString(challenge.Headers.Location!.Query);
         Assert.Contains("Sign-in provider stand-in", await Get(challenge.Headers.Location.ToString()));
-        await Send(HttpMethod.Post, standInUrl + "/authorize", Form(("redirect_uri", query["redirect_uri"]!),
+        var end = await Send(HttpMethod.Post, standInUrl + "/authorize", Form(("redirect_uri", query["redirect_uri"]!),
             ("state", query["state"]!), ("email", user.Name), ("name", user.DisplayName)));
-        return await Get("/");
+        return await Get(end.RequestMessage!.RequestUri!.PathAndQuery);
     }
 
     /// <summary>

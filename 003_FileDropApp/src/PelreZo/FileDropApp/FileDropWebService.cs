@@ -53,6 +53,8 @@ namespace PelreZo.FileDropApp
             ,"/favicon.ico"
             ,"/resource"
             ,"/signin-"
+            ,"/custom"
+            ,"/invalid-login"
         };
 
         internal static HttpClient HttpClient = new HttpClient();

@@ -20,6 +20,8 @@ public class LoginService : ViewService
         // AuthService sends here with a code, such as user-disabled, shown as a message
         app.MapGet("/login/{code}", (IAntiforgery antiforgery, HttpContext context, [FromRoute] string code)
             => Login(antiforgery, context, code.Humanize(LetterCasing.Sentence)));
+        // AuthService.Callback sends a failed provider sign-in here
+        app.MapGet("/invalid-login", (IAntiforgery antiforgery, HttpContext context) => Login(antiforgery, context, "Sign-in failed."));
     }
 
     private async Task<IResult> Login(IAntiforgery antiforgery, HttpContext context, string message)
