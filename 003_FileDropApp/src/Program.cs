@@ -14,16 +14,13 @@ public static class Program
     {
         var webService = await Start();
         var stopped = new TaskCompletionSource();
-        Console.CancelKeyPress += (_, args) =>
+        void Stop(PosixSignalContext signal)
         {
-            args.Cancel = true;
+            signal.Cancel = true;
             stopped.TrySetResult();
-        };
-        using var terminate = PosixSignalRegistration.Create(PosixSignal.SIGTERM, args =>
-        {
-            args.Cancel = true;
-            stopped.TrySetResult();
-        });
+        }
+        using var interrupt = PosixSignalRegistration.Create(PosixSignal.SIGINT, Stop);
+        using var terminate = PosixSignalRegistration.Create(PosixSignal.SIGTERM, Stop);
         await stopped.Task;
         webService.Stop();
     }
