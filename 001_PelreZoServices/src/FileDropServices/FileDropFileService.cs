@@ -147,7 +147,8 @@ public class FileDropFileService
         }
         catch(Exception ex)
         {
-            // Any failure during lookup or delete is reported only as false, with nothing logged.
+            // Any failure during lookup or delete is logged and reported as false.
+            Logger.Instance.ELog("Failed deleting file drop file: " + ex.Message + Environment.NewLine + ex.StackTrace);
             return false;
         }
     }

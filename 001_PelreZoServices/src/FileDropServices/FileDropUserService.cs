@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using PelreZo.Common;
 using PelreZo.Managers;
@@ -170,10 +171,10 @@ public class FileDropUserService
     }
 
     /// <summary>
-    /// In-memory per-user failure tracking: a plain static Dictionary shared by all instances, so
-    /// it resets on restart and concurrent logins touch it without any locking.
+    /// In-memory per-user failure tracking: a static ConcurrentDictionary shared by all instances, so
+    /// it resets on restart; concurrent failures of one user count on the same record under its lock.
     /// </summary>
-    static Dictionary<Guid, LoginAttempt> LoginAttempts = new();
+    static ConcurrentDictionary<Guid, LoginAttempt> LoginAttempts = new();
 
     class LoginAttempt
     {
@@ -218,23 +219,26 @@ public class FileDropUserService
         if (BCrypt.Net.BCrypt.Verify(password, user.PasswordHash,
                 false, BCrypt.Net.HashType.SHA384) == false)
         {
-            attempt ??= new LoginAttempt();
+            attempt ??= LoginAttempts.GetOrAdd(user.Uid, _ => new LoginAttempt());
 
             int resetMinutes = 20;
-            // A failure more than 20 minutes after the previous one restarts the count, so only
-            // failures close together add up to a lockout.
-            if (attempt.LastAttemptUtc < DateTime.UtcNow.AddMinutes(0 - resetMinutes))
-                attempt.Attempt = 0; // they have waiting the reset time, reset it
-                
-
-            attempt.Attempt++;
-            attempt.LastAttemptUtc = DateTime.UtcNow;
-            int lockOutAttempts = 10;
-            // The 10th close failure sets a 20-minute lockout; every further failure during that
-            // window extends it by resetting the time.
-            if (attempt.Attempt >= lockOutAttempts)
+            lock (attempt)
             {
-                attempt.LockedOutUntilUtc = DateTime.UtcNow.AddMinutes(resetMinutes);
+                // A failure more than 20 minutes after the previous one restarts the count, so only
+                // failures close together add up to a lockout.
+                if (attempt.LastAttemptUtc < DateTime.UtcNow.AddMinutes(0 - resetMinutes))
+                    attempt.Attempt = 0; // they have waiting the reset time, reset it
+                    
+
+                attempt.Attempt++;
+                attempt.LastAttemptUtc = DateTime.UtcNow;
+                int lockOutAttempts = 10;
+                // The 10th close failure sets a 20-minute lockout; every further failure during that
+                // window extends it by resetting the time.
+                if (attempt.Attempt >= lockOutAttempts)
+                {
+                    attempt.LockedOutUntilUtc = DateTime.UtcNow.AddMinutes(resetMinutes);
+                }
             }
 
             LoginAttempts[user.Uid] = attempt;
@@ -243,7 +247,7 @@ public class FileDropUserService
 
         // A successful login clears the record, so earlier failures do not carry over.
         if (attempt != null)
-            LoginAttempts.Remove(user.Uid);
+            LoginAttempts.TryRemove(user.Uid, out _);
 
         return user;
     }
@@ -311,7 +315,7 @@ public class FileDropUserService
     /// <returns>an awaited task</returns>
     public async Task Update(FileDropUser user, AuditDetails auditDetails = null)
     {
-        await manager.Update(user, null, false);
+        await manager.Update(user, auditDetails, false);
     }
 
     /// <summary>
