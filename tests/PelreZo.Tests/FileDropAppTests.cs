@@ -51,6 +51,14 @@ public class FileDropAppTests(PortalFixture portal) : IClassFixture<PortalFixtur
         throw new TimeoutException("No mail " + subject);
     }
 
+    private static async Task AllowRegistrations(bool allow)
+    {
+        var service = ServiceLoader.Load<FileDropSettingsService>();
+        var settings = service.Get();
+        settings.AllowRegistrations = allow;
+        await service.Save(settings, new AuditDetails());
+    }
+
     [Fact]
     public async Task An_anonymous_request_is_sent_to_the_login_page()
     {
@@ -74,7 +82,7 @@ public class FileDropAppTests(PortalFixture portal) : IClassFixture<PortalFixtur
     }
 
     [Fact]
-    public async Task Registration_mails_a_link_that_ends_at_the_licence_check()
+    public async Task Registration_mails_a_link_that_ends_at_the_licence_check_and_is_refused_while_closed()
     {
         var browser = NewBrowser();
         await browser.Get("/login");
@@ -87,6 +95,12 @@ public class FileDropAppTests(PortalFixture portal) : IClassFixture<PortalFixtur
         string link = Regex.Match(await WaitForMail(email, "Registration"), "href=\"([^\"]+)\"").Groups[1].Value;
         Assert.Contains("Cannot create any more users.", await browser.Get(link));
         Assert.Null(await ServiceLoader.Load<FileDropUserService>().GetByEmail(email));
+
+        await AllowRegistrations(false);
+        var closed = await browser.Post("/auth/register", Browser.Form(("email", "closed" + email), ("password", "long enough")));
+        await AllowRegistrations(true);
+        Assert.Equal(HttpStatusCode.BadRequest, closed.StatusCode);
+        Assert.StartsWith("Registrations are currently closed.", await closed.Content.ReadAsStringAsync());
     }
 
     [Fact]
@@ -117,6 +131,14 @@ public class FileDropAppTests(PortalFixture portal) : IClassFixture<PortalFixtur
         // no e-mail from the provider
         string failed = await NewBrowser().SignIn(new FileDropUser { DisplayName = "Ann" }, portal.StandIn.Url);
         Assert.Contains("Sign-in failed.", failed);
+        // a stored user with no provider id fails the match while registrations are closed
+        var unmatched = TestEnvironment.AddUser(provider: "StandIn");
+        unmatched.ProviderUid = null!;
+        await new FileDropUserManager().Update(unmatched, null, false);
+        await AllowRegistrations(false);
+        failed = await NewBrowser().SignIn(unmatched, portal.StandIn.Url);
+        await AllowRegistrations(true);
+        Assert.Contains("Sign-in failed.", failed);
     }
 
     [Fact]
@@ -125,7 +147,12 @@ public class FileDropAppTests(PortalFixture portal) : IClassFixture<PortalFixtur
         var (browser, user) = await SignedIn(tokens: 10);
         string page = await browser.Get($"/flow/{PortalFixture.FlowUid}");
         Assert.Contains("name=\"field_Codec\"", page);
-        var events = await browser.OpenEvents();
+        // the tab reconnects with its uid; the old stream ends at its next keep-alive, within ten seconds
+        var uid = Guid.NewGuid();
+        var stale = await browser.OpenEvents(uid);
+        var events = await browser.OpenEvents(uid);
+        stale.Close();
+        await Task.Delay(10_500);
 
         var response = await browser.Post($"/service/upload/{PortalFixture.FlowUid}",
             Upload("notes.txt", 100, ("field_Subtitles", "true"), ("field_Codec", "hevc")));
@@ -238,5 +265,12 @@ public class FileDropAppTests(PortalFixture portal) : IClassFixture<PortalFixtur
         await new FileDropUserManager().Update(user, null, false);
         Assert.Equal("/login", (await browser.Send(HttpMethod.Get, "/", follow: false)).Headers.Location?.ToString());
         Assert.Equal("/login", (await browser.Send(HttpMethod.Get, "/", follow: false)).Headers.Location?.ToString());
+    }
+
+    [Fact]
+    public async Task A_restart_serves_the_portal_again()
+    {
+        portal.WebService!.Restart();
+        Assert.Contains("action=\"/auth/forms\"", await NewBrowser().Get("/login"));
     }
 }

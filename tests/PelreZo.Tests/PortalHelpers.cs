@@ -19,7 +19,7 @@ public class PortalFixture : IAsyncLifetime
     public static readonly Guid FlowUid = Guid.Parse("6f1d8a52-3c1b-4e0a-9a57-0c9a4b1e2f10");
     public readonly StandInFixture StandIn = new();
     public string Url { get; private set; } = string.Empty;
-    private IFileDropWebServerService? webService;
+    public IFileDropWebServerService? WebService { get; private set; }
 
     public async Task InitializeAsync()
     {
@@ -44,7 +44,7 @@ public class PortalFixture : IAsyncLifetime
                     "Data": { "Options": [ { "Value": "h264", "Tokens": 0 }, { "Value": "hevc", "Tokens": 3 } ] } } ] } ]
             """);
 
-        webService = await PelreZo.FileDropApp.Program.Start();
+        WebService = await PelreZo.FileDropApp.Program.Start();
         using var http = new HttpClient();
         for (int i = 0; i < 100; i++)
         {
@@ -55,7 +55,7 @@ public class PortalFixture : IAsyncLifetime
 
     public async Task DisposeAsync()
     {
-        webService?.Stop();
+        WebService?.Stop();
         await StandIn.DisposeAsync();
     }
 }
@@ -128,9 +128,9 @@ public class Browser(string baseUrl)
     /// <summary>
     /// Opens the page's event stream, once the server has registered it
     /// </summary>
-    public async Task<EventStream> OpenEvents()
+    public async Task<EventStream> OpenEvents(Guid? uid = null)
     {
-        var response = await Send(HttpMethod.Get, "/sse?uid=" + Guid.NewGuid(), completion: HttpCompletionOption.ResponseHeadersRead);
+        var response = await Send(HttpMethod.Get, "/sse?uid=" + (uid ?? Guid.NewGuid()), completion: HttpCompletionOption.ResponseHeadersRead);
         var events = new EventStream(await response.Content.ReadAsStreamAsync());
         await events.WaitFor(string.Empty);
         return events;
@@ -143,8 +143,15 @@ public class Browser(string baseUrl)
 public class EventStream
 {
     private readonly List<(string Name, string Data)> events = new();
+    private readonly Stream stream;
 
-    public EventStream(Stream stream) => _ = Read(new StreamReader(stream));
+    public EventStream(Stream stream)
+    {
+        this.stream = stream;
+        _ = Read(new StreamReader(stream));
+    }
+
+    public void Close() => stream.Dispose();
 
     private async Task Read(StreamReader reader)
     {

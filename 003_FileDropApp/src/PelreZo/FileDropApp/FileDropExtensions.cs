@@ -55,7 +55,7 @@ public static class FileDropExtensions
             {
                 "True-Client-IP",        // Cloudflare, Akamai
                 "CF-Connecting-IP",      // Cloudflare
-                "HTTP_X_FORWARDED_FOR",
+                "X-Forwarded-For",
             };
             foreach (var header in headerNames)
             {

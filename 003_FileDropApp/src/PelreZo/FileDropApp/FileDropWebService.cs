@@ -45,6 +45,7 @@ namespace PelreZo.FileDropApp
         private WebApplication? app;
         internal static readonly string BasePath = Directory.GetCurrentDirectory();
         private CancellationTokenSource? cancellationTokenSource;
+        private Task? runTask;
         internal static readonly PelreZo.Common.ILogger Logger;
         internal static readonly HashSet<string> AllowedPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {       
@@ -180,28 +181,9 @@ namespace PelreZo.FileDropApp
         private void ConfigureMiddleware(WebApplicationBuilder builder)
         {
             app = builder.Build();
-            app.UseForwardedHeaders(new ForwardedHeadersOptions
-            {
-                ForwardedHeaders = ForwardedHeaders.XForwardedFor | ForwardedHeaders.XForwardedProto
-            });
+            app.UseForwardedHeaders();
             if (ListeningOnHttps)
                 app.UseHttpsRedirection();
-            
-            app.UseMiddleware<LoggingMiddleware>();
-            app.UseMiddleware<DisableCacheMiddleware>();
-            app.UseAuthentication();
-            app.UseAuthorization();
-            app.UseAntiforgery();
-            app.UseMiddleware<UserValidationMiddleware>();
-            
-            
-            
-            app.UseForwardedHeaders(new ForwardedHeadersOptions
-            {
-                ForwardedHeaders = ForwardedHeaders.XForwardedFor | ForwardedHeaders.XForwardedProto
-            });
-            if (app.Environment.IsDevelopment())
-                app.UseDeveloperExceptionPage();
             
             app.UseExceptionHandler(errorApp =>
             {
@@ -215,6 +197,19 @@ namespace PelreZo.FileDropApp
                     }
                 });
             });
+            
+            app.UseMiddleware<LoggingMiddleware>();
+            app.UseMiddleware<DisableCacheMiddleware>();
+            app.UseAuthentication();
+            app.UseAuthorization();
+            app.UseAntiforgery();
+            app.UseMiddleware<UserValidationMiddleware>();
+            
+            
+            
+            app.UseForwardedHeaders();
+            if (app.Environment.IsDevelopment())
+                app.UseDeveloperExceptionPage();
             
             app.Use(async (context, next) =>
             {
@@ -411,7 +406,11 @@ namespace PelreZo.FileDropApp
                 if (app != null)
                 {
                     cancellationTokenSource = new CancellationTokenSource();
-                    app.RunAsync(cancellationTokenSource.Token); // run in the background
+                    runTask = app.RunAsync(cancellationTokenSource.Token).ContinueWith(run => // run in the background
+                    {
+                        if (run.IsFaulted)
+                            Logger.ELog($"Failed to start FileDrop: {run.Exception?.InnerException}");
+                    });
                 }
             }
             catch (Exception ex)
@@ -432,7 +431,9 @@ namespace PelreZo.FileDropApp
 
         public void Restart()
         {
+            var running = runTask;
             Stop();
+            running?.Wait(); // the old host lets go of the port first
             Start();
         }
     }

@@ -183,6 +183,8 @@ public class AuthService:ViewService
         }
 
         var code = Guid.NewGuid();
+        foreach (var expired in _pendingPasswordResets.Where(x => x.Value.expiration < DateTime.UtcNow))
+            _pendingPasswordResets.TryRemove(expired);
         _pendingPasswordResets.TryAdd(code,
             new PendingPasswordReset(user.Uid, email, DateTime.UtcNow.AddHours(2)));
         var url = GenerateUrl(context, $"password-reset/{code}");
@@ -218,6 +220,8 @@ public class AuthService:ViewService
             return Results.Content("Email address is invalid.", statusCode: 400);
             
         var settings = ServiceLoader.Load<FileDropSettingsService>().Get();
+        if (settings.AllowRegistrations == false)
+            return Results.Content("Registrations are currently closed.\n\nPlease check back later or contact support for more information.", statusCode: 400);
         if (string.IsNullOrWhiteSpace(settings.hCaptchaSiteId) == false)
         {
             // hcaptcha validation
@@ -244,6 +248,8 @@ public class AuthService:ViewService
         {
             var data = new PendingUser(email, password, DateTime.UtcNow.AddHours(2));
             var code = Guid.NewGuid();
+            foreach (var expired in _pendingUsers.Where(x => x.Value.expiration < DateTime.UtcNow))
+                _pendingUsers.TryRemove(expired);
             if (_pendingUsers.TryAdd(code, data) == false)
             {
                 return Results.Content("Failed to register user.", statusCode: 400);
@@ -303,7 +309,8 @@ public class AuthService:ViewService
                 var emailResult = await emailService.Send([data.email], productName + " New Password",
                     $"<p>Hi,</p>\n\n<p>We received your request to reset your password for your {productName} account. Your new password is:</p>\n\n<p><strong>{newPassword}</strong></p>\n\n<p>Please use this new password to log in to your account at the following link:</p>\n\n<p><a href=\"{url}\">Login to {productName}</a></p>\n\n<p>If you did not request a password reset, please contact our support team immediately to secure your account.</p>\n\n<p>Best regards,<br>{productName} Support Team</p>\n",
                     isHtml: true);
-                msg = "Your password has been successfully reset.\n\nCheck your email for your new password.";
+                msg = emailResult.Failed(out var emailError) ? emailError
+                    : "Your password has been successfully reset.\n\nCheck your email for your new password.";
             }
         }
         
@@ -520,6 +527,7 @@ public class AuthService:ViewService
         catch (Exception ex)
         {
             Logger.ILog($"Request callback [{provider}]: " + 7);
+            context.Response.Redirect("/invalid-login?exception=" + System.Web.HttpUtility.UrlEncode(ex.Message));
             return Results.Redirect("/invalid-login?exception=" + System.Web.HttpUtility.UrlEncode(ex.Message));
         }
     }

@@ -60,7 +60,7 @@ public class ServerSideEventService
 
         // Registered only after headers are flushed, so SendUpdate never writes to a response
         // whose headers are still pending.
-        this.clients[sseUid] = new ()
+        var client = this.clients[sseUid] = new ()
         {
             Response = context.Response,
             UserUid = user.Uid
@@ -71,8 +71,16 @@ public class ServerSideEventService
             {
                 // A line starting with a colon is an SSE comment; browsers ignore it, but it keeps
                 // idle proxies from closing the connection.
-                await context.Response.WriteAsync(": keep-alive\n\n");
-                await context.Response.Body.FlushAsync();
+                await client.Semaphore.WaitAsync();
+                try
+                {
+                    await context.Response.WriteAsync(": keep-alive\n\n");
+                    await context.Response.Body.FlushAsync();
+                }
+                finally
+                {
+                    client.Semaphore.Release();
+                }
                 // The delay ignores RequestAborted, so a closed connection can stay registered for
                 // up to ten seconds.
                 await Task.Delay(10_000); // Wait for 10 seconds before sending another keep-alive message
@@ -85,8 +93,8 @@ public class ServerSideEventService
         finally
         {
             // Runs on both abort and write failure, so an ended stream never stays in the
-            // dictionary.
-            this.clients.TryRemove(sseUid, out _);
+            // dictionary; a tab that reconnected with the same uid keeps its new entry.
+            this.clients.TryRemove(new KeyValuePair<Guid, SseClient>(sseUid, client));
         }
     }
 
@@ -142,7 +150,7 @@ public class ServerSideEventService
                 if (itemResponse.HttpContext.RequestAborted.IsCancellationRequested)
                 {
                     // this item has been cancelled, likely browser closed, clear it from the clients
-                    clients.TryRemove(sse.Key, out _);
+                    clients.TryRemove(sse);
                     continue;
                 }
 
@@ -162,7 +170,7 @@ public class ServerSideEventService
             {
                 // Any write failure drops only this client; the loop goes on to the user's other
                 // tabs.
-                this.clients.TryRemove(sse.Key, out _);
+                this.clients.TryRemove(sse);
                 this.Logger.ELog("Error sending SSE: " + ex.Message);
             }
         }

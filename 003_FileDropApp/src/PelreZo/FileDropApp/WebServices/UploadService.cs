@@ -45,6 +45,7 @@ public class UploadService
             Logger.WLog("User was null, unauthorized");
             return Results.Unauthorized();
         }
+        string filePath = string.Empty;
         try
         {
             var flow = await ServiceLoader.Load<FlowService>().GetByUidAsync(fileDropFlowUid);
@@ -70,7 +71,7 @@ public class UploadService
             string extension = Path.GetExtension(file.FileName).ToLower();
             
             // Support both with and without leading full stop
-            List<string> dropAllowed = flow.FileDropOptions.Extensions.Select(x => x.StartsWith('.') ? x : "." + x)
+            List<string> dropAllowed = flow.FileDropOptions.Extensions.Select(x => (x.StartsWith('.') ? x : "." + x).ToLower())
                 .ToList();
             if (dropAllowed.Contains(extension) == false)
             {
@@ -114,7 +115,7 @@ public class UploadService
             
             // The stored name is a fresh GUID plus the lowercased extension, so the client's file
             // name never becomes part of the path; it is kept separately as originalFileName.
-            string filePath = Path.Combine(fileDropUserPath, $"{Guid.NewGuid().ToString()}{extension}");
+            filePath = Path.Combine(fileDropUserPath, $"{Guid.NewGuid().ToString()}{extension}");
 
             if (Directory.Exists(fileDropUserPath) == false)
             {
@@ -204,6 +205,7 @@ public class UploadService
         }
         catch (Exception ex)
         {
+            CleanUp(filePath);
             await sseService.SendToast(user.Uid, ServerSideEventService.ToastType.Error, "Error uploading file.");
             return Results.Problem($"An error occurred while uploading: {ex.Message}");
         }
