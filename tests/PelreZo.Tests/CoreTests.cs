@@ -205,7 +205,7 @@ public class PelreZoSystemMonitorServiceTests
         var data = System.Text.Json.JsonDocument.Parse(lines[1]["data: ".Length..]).RootElement;
         long memory = data.GetProperty("MemoryUsage").GetInt64();
         // the ceiling for a managed heap under 100 MB; the runtime's count itself can dip just
-        // below zero while another test's host winds down, so only its size is checked
+        // below zero for a moment in a busy test host, so only its size is checked
         Assert.Equal(100_000_000, data.GetProperty("MaxMemory").GetInt64());
         Assert.InRange(Math.Abs(memory), 1, 100_000_000);
         Assert.InRange(data.GetProperty("CpuUsage").GetDouble(), 0, 100);
