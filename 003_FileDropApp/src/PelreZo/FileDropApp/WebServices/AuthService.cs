@@ -144,8 +144,8 @@ public class AuthService:ViewService
 
         if (result.Failed(out var failedMessage))
         {
-            var second = new Random(DateTime.Now.Millisecond);
-            await Task.Delay(second.Next(1500, 4000));
+            var random = new Random(DateTime.Now.Millisecond);
+            await Task.Delay(random.Next(1500, 4000));
             return Results.Content(failedMessage, statusCode: 400);
         }
 
@@ -166,8 +166,8 @@ public class AuthService:ViewService
     {
         await antiforgery.ValidateRequestAsync(context);
 
-        var second = new Random(DateTime.Now.Millisecond);
-        await Task.Delay(second.Next(1000, 3000));
+        var random = new Random(DateTime.Now.Millisecond);
+        await Task.Delay(random.Next(1000, 3000));
         
         var email = context.Request.Form["email"].FirstOrDefault()?.Trim();
         if (string.IsNullOrWhiteSpace(email))
@@ -213,8 +213,8 @@ public class AuthService:ViewService
         }
 
         var reqPass = PasswordHelper.MeetsRequirements(password);
-        if (reqPass.Failed(out string failMessxage))
-            return Results.Content(failMessxage, statusCode: 400);
+        if (reqPass.Failed(out string failMessage))
+            return Results.Content(failMessage, statusCode: 400);
 
         if (await EmailValidator.IsValidEmailAsync(email) == false)
             return Results.Content("Email address is invalid.", statusCode: 400);
