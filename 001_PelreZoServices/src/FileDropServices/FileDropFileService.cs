@@ -75,7 +75,7 @@ public class FileDropFileService
             return PelreZo.Common.Result<LibraryFile>.Fail($"File does not exist");
 
         // A null or empty upload name falls back to the file name on disk.
-        shortName = shortName?.EmptyAsNull() ?? new FileInfo(filePath).Name;
+        shortName = shortName?.EmptyAsNull() ?? fi.Name;
         
         // The file is always filed under the manual library with status Unprocessed; the drop
         // user, flow, display name and token cost ride along in Additional so the list and delete

@@ -348,8 +348,7 @@ namespace PelreZo.FileDropApp
                                 options.ClientId = settings.CustomProviderClientId;
                                 options.ClientSecret = settings.CustomProviderClientSecret;
                                 options.CallbackPath = new PathString("/signin-custom");
-                                var authority = settings.CustomProviderAuthority;
-                                authority = authority.TrimEnd('/');
+                                var authority = settings.CustomProviderAuthority.TrimEnd('/');
                                 options.AuthorizationEndpoint = authority + "/authorize";
                                 options.TokenEndpoint = authority + "/oauth/token";
                                 options.UserInformationEndpoint = authority + "/userinfo";

@@ -115,7 +115,7 @@ public class UploadService
             
             // The stored name is a fresh GUID plus the lowercased extension, so the client's file
             // name never becomes part of the path; it is kept separately as originalFileName.
-            filePath = Path.Combine(fileDropUserPath, $"{Guid.NewGuid().ToString()}{extension}");
+            filePath = Path.Combine(fileDropUserPath, $"{Guid.NewGuid()}{extension}");
 
             if (Directory.Exists(fileDropUserPath) == false)
             {
@@ -141,8 +141,7 @@ public class UploadService
                         CleanUp(filePath);
                         return Results.Unauthorized();
                     }
-                    var stringValue = context.Request.Form[key];
-                    string value = stringValue.ToString();
+                    string value = context.Request.Form[key].ToString();
                     // An "int:" or "bool:" prefix stores a typed value; a malformed number or bool
                     // throws and ends in the catch block's Problem result.
                     if (value.StartsWith("int:"))
